@@ -1,3 +1,4 @@
+using DataProtocol.Protocol;
 using DataProtocol.Resource;
 using System;
 using System.Collections.Concurrent;

@@ -1,0 +1,1 @@
+namespace Boards { public class Placeholder {} }
