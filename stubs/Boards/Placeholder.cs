@@ -1,1 +1,0 @@
-namespace Boards { public class Placeholder {} }
