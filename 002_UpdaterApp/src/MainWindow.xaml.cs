@@ -8,6 +8,7 @@ using System.Reflection;
 using UpdaterApp.Helper;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
+using UpdaterApp.GUI.ViewModel;
 using UpdaterApp.GUI.ViewModel.Windows;
 
 namespace UpdaterApp

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using UpdaterFacade;
 using System.Globalization;
+using Resource = UpdaterFacade.Resource;
 
 namespace UpdaterApp
 {
@@ -15,6 +16,7 @@ namespace UpdaterApp
         public Page_Language()
         {
             this.InitializeComponent();
+            fillLanguageBox(new List<CultureInfo> { new CultureInfo("en"), new CultureInfo("de") });
 
             Translate();
         }
