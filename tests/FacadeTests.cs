@@ -100,6 +100,25 @@ namespace UpdaterTests
         }
 
         [Fact]
+        public void BackupModeSavesTheEepromBeforeItIsWritten()
+        {
+            var board = new RamMonitorBoard(0x0A21, 0, new byte[10]);
+            board.Eeprom[0] = 0x33;
+            var procedure = new UpdateProcedure("backup", 7, 3, 1, "", "0A21", "", DataFile(new SortedDictionary<uint, uint> { { 0, 0x44 } }, 1),
+                                                "", "", false, "TMP91", false, E_UpdateType.EEPROM, EProtocolType.None,
+                                                EProtocolType.RamMonitorShortA, EProtocolType.None, false, false, "", false);
+            GlobalObjects.BackupMode = true;
+            UpdaterHolder holder = factory.loadProcedureFromDatabase(procedure, log.Logger);
+
+            Assert.True(holder.Run(board));
+            Assert.Equal(0x44, board.Eeprom[0]);
+            string backup = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Backup"), "EEPROM_7_*.xlsx")
+                .OrderBy(File.GetLastWriteTimeUtc).Last();
+            Assert.Equal(new SortedDictionary<uint, uint> { { 0, 0x33 } }, CXlsxDataFile.ReadData(backup, 1));
+            File.Delete(backup);
+        }
+
+        [Fact]
         public void MissingAndBadFilesNameTheirBox()
         {
             UpdateProcedure procedure = Engineering(E_UpdateType.SW | E_UpdateType.EEPROM, EProtocolType.Toshiba, EProtocolType.RamMonitorU, EProtocolType.None);

@@ -82,15 +82,14 @@ namespace UpdaterFacade
         }
 
         /// <summary>
-        /// The flash area of a CPU: start, end (inclusive) and page size; false for an unknown CPU.
+        /// The flash area of a CPU: start, end (inclusive) and page size; zeros for an unknown CPU.
         /// </summary>
-        public bool GetFlashArea(string cpu, out uint start, out uint end, out int pageSize)
+        public void GetFlashArea(string cpu, out uint start, out uint end, out int pageSize)
         {
             XElement processor = Find("Processors", "name", cpu);
             start = processor == null ? 0 : Number(processor, "flashStart");
             end = processor == null ? 0 : Number(processor, "flashEnd");
             pageSize = processor == null ? 0 : (int)processor.Attribute("pageSize");
-            return processor != null;
         }
 
         /// <summary>

@@ -1,7 +1,9 @@
 namespace UpdaterFacade.Model
 {
     /// <summary>
-    /// An update: a procedure of the database, or what the engineering page put together.
+    /// An update: a procedure of the database, or what the engineering page put together. The
+    /// flash protocol, Configurator, backup, verify map and forced arguments are not kept: the
+    /// update follows UpdateType, SWProtocol and the options of GlobalObjects instead.
     /// </summary>
     public class UpdateProcedure
     {
@@ -32,15 +34,10 @@ namespace UpdaterFacade.Model
 
         public bool EepromInitialization { get; private set; }
         public string CPU { get; private set; }
-        public bool Backup { get; private set; }
         public E_UpdateType UpdateType { get; private set; }
         public EProtocolType SWProtocol { get; private set; }
         public EProtocolType EepromProtocol { get; private set; }
-        public EProtocolType FlashProtocol { get; private set; }
-        public bool Configurator { get; private set; }
         public bool PowerOffOn { get; private set; }
-        public string VerifyMapFile { get; private set; }
-        public bool Forced { get; private set; }
 
         public UpdateProcedure(string description, int procedureIndex, int eepromProtocolID, int flashBank, string models,
                                string references, string swFile, string eepromFile, string flashFile, string installerInfo,
@@ -60,15 +57,10 @@ namespace UpdaterFacade.Model
             InstallerInfo = installerInfo;
             EepromInitialization = eepromInitialization;
             CPU = cpu;
-            Backup = backup;
             UpdateType = updateType;
             SWProtocol = swProtocol;
             EepromProtocol = eepromProtocol;
-            FlashProtocol = flashProtocol;
-            Configurator = configurator;
             PowerOffOn = powerOffOn;
-            VerifyMapFile = verifyMapFile;
-            Forced = forced;
         }
     }
 }

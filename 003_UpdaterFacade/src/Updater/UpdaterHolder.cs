@@ -16,8 +16,7 @@ namespace UpdaterFacade.Updater
     public class UpdaterHolder
     {
         private readonly CLogger logger;
-
-        public UpdateProcedure Procedure { get; private set; }
+        private readonly UpdateProcedure procedure;
 
         /// <summary>
         /// Stops the run at the first step that fails.
@@ -33,26 +32,26 @@ namespace UpdaterFacade.Updater
         /// </summary>
         public Func<bool> PowerOffOnQuestion { get; set; }
 
-        public CSRecordImage SWImage { get; set; }
-        public SortedDictionary<uint, uint> EepromData { get; set; }
-        public uint[][] EepromMap { get; set; }
-        public SortedDictionary<uint, uint> FlashData { get; set; }
-        public uint[][] FlashMap { get; set; }
+        internal CSRecordImage SWImage { get; set; }
+        internal SortedDictionary<uint, uint> EepromData { get; set; }
+        internal uint[][] EepromMap { get; set; }
+        internal SortedDictionary<uint, uint> FlashData { get; set; }
+        internal uint[][] FlashMap { get; set; }
 
         /// <summary>
         /// The files a download writes.
         /// </summary>
-        public string EepromFile { get; set; }
-        public string FlashFile { get; set; }
+        internal string EepromFile { get; set; }
+        internal string FlashFile { get; set; }
 
         /// <summary>
         /// Where the EEPROM is saved before it is written; null for no backup.
         /// </summary>
-        public string BackupFile { get; set; }
+        internal string BackupFile { get; set; }
 
         public UpdaterHolder(UpdateProcedure procedure, CLogger logger)
         {
-            Procedure = procedure;
+            this.procedure = procedure;
             this.logger = logger;
             ChosenEepromMode = EepromMode.Write;
             ChosenFlashMode = FlashMode.Write;
@@ -70,7 +69,7 @@ namespace UpdaterFacade.Updater
             var failed = new List<E_UpdateType>();
             foreach (E_UpdateType step in new[] { E_UpdateType.SW, E_UpdateType.EEPROM, E_UpdateType.Flash })
             {
-                if (Procedure.UpdateType.HasFlag(step) && !RunStep(step, communication))
+                if (procedure.UpdateType.HasFlag(step) && !RunStep(step, communication))
                 {
                     failed.Add(step);
                     if (FallThroughDisabled)
@@ -107,18 +106,18 @@ namespace UpdaterFacade.Updater
         {
             uint start, end;
             int pageSize;
-            GlobalObjects.dbReader.GetFlashArea(Procedure.CPU, out start, out end, out pageSize);
-            switch (Procedure.SWProtocol)
+            GlobalObjects.dbReader.GetFlashArea(procedure.CPU, out start, out end, out pageSize);
+            switch (procedure.SWProtocol)
             {
                 case EProtocolType.Toshiba:
                     return new CUpdaterToshiba(new CProtocolToshiba(communication, logger), logger).Update(SWImage, start, end, pageSize);
                 case EProtocolType.RenesasSH7046:
                     return new CUpdaterRenesasSH7046(new CProtocolRenesasSH7046(communication, logger), logger)
-                        .Update(SWImage, start, end, pageSize, GlobalObjects.dbReader.GetDeviceCode(Procedure.CPU));
+                        .Update(SWImage, start, end, pageSize, GlobalObjects.dbReader.GetDeviceCode(procedure.CPU));
                 case EProtocolType.PGG12B068_APP:
                     return new CUpdaterConfigurator(new CProtocolRamMonitorNordavia(communication, logger), logger).Update(SWImage);
                 default:
-                    logger.Log(this, "UP_NoProtocol", Procedure.CPU);
+                    logger.Log(this, "UP_NoProtocol", procedure.CPU);
                     return false;
             }
         }
@@ -136,7 +135,7 @@ namespace UpdaterFacade.Updater
                     {
                         return false;
                     }
-                    return updater.Write(EepromData, Activation(Procedure.EepromProtocol), GlobalObjects.eepromInitialization,
+                    return updater.Write(EepromData, Activation(procedure.EepromProtocol), GlobalObjects.eepromInitialization,
                                          GlobalObjects.powerOffOn ? PowerOffOnQuestion : null);
             }
         }
