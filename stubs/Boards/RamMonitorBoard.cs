@@ -64,7 +64,7 @@ namespace Boards
         /// <summary>
         /// The real-time clock: the time it was set to plus the time elapsed since.
         /// </summary>
-        public DateTime Clock
+        private DateTime Clock
         {
             get { return clockSetTo + clockRunning.Elapsed; }
             set

@@ -57,7 +57,7 @@ namespace Boards
         /// <summary>
         /// Address of the first flash byte.
         /// </summary>
-        public uint FlashStart { get; }
+        private uint FlashStart { get; }
 
         /// <summary>
         /// Before the sync the board measures whatever rate comes; then it keeps that rate until a

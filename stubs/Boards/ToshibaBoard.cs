@@ -44,7 +44,7 @@ namespace Boards
         /// <summary>
         /// Address of the first flash byte.
         /// </summary>
-        public uint FlashStart { get; }
+        private uint FlashStart { get; }
 
         protected override int LineBaudRate
         {

@@ -96,7 +96,7 @@ namespace DataProtocol.Parser
         /// <summary>
         /// The byte at an address, 0xFF where the image has none.
         /// </summary>
-        public byte this[uint address]
+        private byte this[uint address]
         {
             get
             {
