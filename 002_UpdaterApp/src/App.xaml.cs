@@ -33,7 +33,7 @@ namespace UpdaterApp
             mainWindow.SetDataContext(viewModel);
             viewModel.PropertyChanged += (sender, args) =>
             {
-                if (args.PropertyName == "CurrentPageViewModel")
+                if (args.PropertyName == "CurrentPageViewModel" || args.PropertyName == "MainTitle")
                 {
                     // Refreshes the labels in case the language page changed the culture.
                     mainWindow.Translate();

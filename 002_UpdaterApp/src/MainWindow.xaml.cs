@@ -43,6 +43,7 @@ namespace UpdaterApp
             // separator before the number.
             System.Diagnostics.FileVersionInfo fileCurVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
             this.GUI_VersionString.Content = (UpdaterFacade.Resource.Strings.GUI_ApplicationVersion + fileCurVersion.FileVersion);
+            ScanButton.Content = UpdaterFacade.Resource.Strings.GUI_ScanButton;
 
             GUI_DatabaseVersion.Text = GlobalObjects.dbReader.GetVersion();
         }

@@ -10,6 +10,7 @@ namespace UpdaterApp.GUI.ViewModel
     public abstract class StaticUserControlBaseViewModel : BaseViewModel
     {
         private Type navigateTo;
+        private string mainTitle;
         private ICommand mainMenuCommand;
 
         /// <summary>
@@ -20,7 +21,15 @@ namespace UpdaterApp.GUI.ViewModel
         /// <summary>
         /// The title the main window shows above the page.
         /// </summary>
-        public string MainTitle { get; protected set; }
+        public string MainTitle
+        {
+            get { return mainTitle; }
+            protected set
+            {
+                mainTitle = value;
+                OnPropertyChanged("MainTitle");
+            }
+        }
 
         /// <summary>
         /// Setting it makes MainWindowViewModel show the page of that view model type.

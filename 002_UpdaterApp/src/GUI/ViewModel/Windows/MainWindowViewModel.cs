@@ -99,6 +99,11 @@ namespace UpdaterApp.GUI.ViewModel.Windows
             {
                 ShowPage(((StaticUserControlBaseViewModel)sender).NavigateTo);
             }
+            else if (e.PropertyName == "MainTitle")
+            {
+                // Hands the page's new title, after a change of language, on to the window.
+                OnPropertyChanged("MainTitle");
+            }
         }
 
         /// <summary>
