@@ -32,69 +32,12 @@ namespace UpdaterTests
             Assert.Equal(new byte[] { 0x00, 0x00, 0x00, 0x03 }, CProtocolHelper.GetDataSizeInBytes(new byte[3]));
         }
 
-        /// <summary>
-        /// A line to a board whose replies arrive only after the first lateReads reads; counts reads.
-        /// </summary>
-        private class SlowLine : ICommunication
-        {
-            private readonly ICommunication board;
-            private readonly int lateReads;
-
-            public SlowLine(ICommunication board, int lateReads)
-            {
-                this.board = board;
-                this.lateReads = lateReads;
-            }
-
-            public int Reads { get; private set; }
-
-            public CSerialPortSettings Settings
-            {
-                get { return board.Settings; }
-                set { board.Settings = value; }
-            }
-
-            public int BaudRate
-            {
-                get { return board.BaudRate; }
-                set { board.BaudRate = value; }
-            }
-
-            public bool SuppressLogMessage { get; set; }
-
-            public bool IsOpen()
-            {
-                return board.IsOpen();
-            }
-
-            public E_RESULT Open()
-            {
-                return board.Open();
-            }
-
-            public E_RESULT Close()
-            {
-                return board.Close();
-            }
-
-            public E_RESULT Write(byte[] data, int offset, int count)
-            {
-                return board.Write(data, offset, count);
-            }
-
-            public E_RESULT Read(byte[] buffer)
-            {
-                Reads++;
-                return Reads <= lateReads ? E_RESULT.TIMEOUT : board.Read(buffer);
-            }
-        }
-
         private readonly RamMonitorBoard board = new RamMonitorBoard(1, 2, new byte[10]);
 
         [Fact]
         public void ReplyThatArrivesWithinTheRetriesIsReturned()
         {
-            var line = new SlowLine(board, 2);
+            var line = new FaultyLine(board, 1, 2, E_RESULT.TIMEOUT);
             IProtocolRamMonitorNordavia protocol = new CProtocolRamMonitorNordavia(line, new CLogger());
             protocol.ProtocolInit();
             board.Eeprom[0x10] = 0x3C;
@@ -109,7 +52,7 @@ namespace UpdaterTests
         [Fact]
         public void TimeoutIsRetriedThenThrown()
         {
-            var line = new SlowLine(board, 0);
+            var line = new FaultyLine(board, 1, 3, E_RESULT.TIMEOUT);
             board.Open();
             Assert.Throws<DUACanNotReadResponseException>(() => CProtocolHelper.ReadNumberOfBytes(line, 1, 2));
             Assert.Equal(3, line.Reads);

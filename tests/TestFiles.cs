@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using DataProtocol;
+using DataProtocol.Communication;
 
 namespace UpdaterTests
 {
@@ -30,6 +31,76 @@ namespace UpdaterTests
                 Logger.waitForFinish();
                 lock (text) return text.ToString();
             }
+        }
+    }
+
+    /// <summary>
+    /// A line to a board on which the reads numbered firstFailing to lastFailing (from 1) fail with
+    /// failure. A read that times out leaves the reply on the line; any other failure loses it.
+    /// </summary>
+    internal sealed class FaultyLine : ICommunication
+    {
+        private readonly ICommunication board;
+        private readonly int firstFailing;
+        private readonly int lastFailing;
+        private readonly E_RESULT failure;
+
+        public FaultyLine(ICommunication board, int firstFailing, int lastFailing, E_RESULT failure)
+        {
+            this.board = board;
+            this.firstFailing = firstFailing;
+            this.lastFailing = lastFailing;
+            this.failure = failure;
+        }
+
+        public int Reads { get; private set; }
+
+        public CSerialPortSettings Settings
+        {
+            get { return board.Settings; }
+            set { board.Settings = value; }
+        }
+
+        public int BaudRate
+        {
+            get { return board.BaudRate; }
+            set { board.BaudRate = value; }
+        }
+
+        public bool SuppressLogMessage { get; set; }
+
+        public bool IsOpen()
+        {
+            return board.IsOpen();
+        }
+
+        public E_RESULT Open()
+        {
+            return board.Open();
+        }
+
+        public E_RESULT Close()
+        {
+            return board.Close();
+        }
+
+        public E_RESULT Write(byte[] data, int offset, int count)
+        {
+            return board.Write(data, offset, count);
+        }
+
+        public E_RESULT Read(byte[] buffer)
+        {
+            Reads++;
+            if (Reads < firstFailing || Reads > lastFailing)
+            {
+                return board.Read(buffer);
+            }
+            if (failure != E_RESULT.TIMEOUT)
+            {
+                board.Read(buffer);
+            }
+            return failure;
         }
     }
 
