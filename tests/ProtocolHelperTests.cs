@@ -32,6 +32,16 @@ namespace UpdaterTests
             Assert.Equal(new byte[] { 0x00, 0x00, 0x00, 0x03 }, CProtocolHelper.GetDataSizeInBytes(new byte[3]));
         }
 
+        [Fact]
+        public void WriteBytesSendsOnlyTheGivenRange()
+        {
+            var toshiba = new ToshibaBoard(0, 1, 9600);
+            toshiba.Open();
+            CProtocolHelper.WriteBytes(toshiba, new byte[] { 0x00, 0x20, 0x00 }, 1, 1);
+            Assert.Equal(new byte[] { 0x20, 0x00, 0xFF, 0x01 }, CProtocolHelper.ReadNumberOfBytes(toshiba, 4));
+            Assert.Equal(E_RESULT.TIMEOUT, toshiba.Read(new byte[1]));
+        }
+
         private readonly RamMonitorBoard board = new RamMonitorBoard(1, 2, new byte[10]);
 
         [Fact]

@@ -128,11 +128,11 @@ namespace DataProtocol.Protocol
         /// <param name="communicationObj">The communication object to use.</param>
         /// <param name="data">The data to write.</param>
         /// <param name="offset">The offset.</param>
-        /// <param name="length">The length.</param>
+        /// <param name="length">The length; 0 writes the rest of the data from the offset.</param>
         public static void WriteBytes(ICommunication communicationObj, byte[] data, int offset, int length = 0)
         {
             // Any result other than OK becomes an exception.
-            if (communicationObj.Write(data, offset, data.Length) != E_RESULT.OK)
+            if (communicationObj.Write(data, offset, length == 0 ? data.Length - offset : length) != E_RESULT.OK)
                 throw new DUASendCommandException("Cannot write");
         }
     }
