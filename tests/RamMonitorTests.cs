@@ -131,10 +131,14 @@ namespace UpdaterTests
             Assert.Equal(E_RESULT.OK, protocol.ProtocolFlashWrite_Result());
             protocol.ProtocolFlashRead_Send(0x204, FLASH_BANK.BANK2);
             Assert.Equal(E_RESULT.OK, protocol.ProtocolFlashRead_Result(out read));
+            byte[] block;
+            protocol.ProtocolFlashRead_Send(0x200, FLASH_BANK.BANK2, 8);
+            Assert.Equal(E_RESULT.OK, protocol.ProtocolFlashRead_Result(out block, 8));
             protocol.ProtocolFlashCRCRead_Send(FLASH_BANK.BANK2);
             Assert.Equal(E_RESULT.OK, protocol.ProtocolFlashCRCRead_Result(out crc));
 
             Assert.Equal(word, read);
+            Assert.Equal(image.Skip(0x200).Take(8), block);
             Assert.Equal(Crc32(image), BitConverter.ToUInt32(crc, 0));
         }
 

@@ -826,7 +826,7 @@ namespace DataProtocol.Protocol
         /// <returns></returns>
         public E_RESULT ProtocolFlashRead_Result(out byte[] Data, UInt32 blockSize = 4, int retryTimeout = 1)
         {
-            return ReadCommandData((byte)commands.flashContr, out Data, 4, retryTimeout);
+            return ReadCommandData((byte)commands.flashContr, out Data, (int)blockSize, retryTimeout);
         }
 
         /// <summary>
