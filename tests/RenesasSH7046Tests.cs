@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Boards;
 using DataProtocol;
+using DataProtocol.Communication;
 using DataProtocol.Exceptions;
 using DataProtocol.Parser;
 using DataProtocol.Protocol;
@@ -61,6 +62,15 @@ namespace UpdaterTests
             Assert.Equal(image, board.Flash);
             Assert.Equal(CProtocolHelper.IntTo4Bytes((uint)image.Sum(b => b)), checksum);
             Assert.False(board.IsOpen());
+        }
+
+        [Fact]
+        public void MicroKernelWhoseEchoIsLostFails()
+        {
+            IProtocolRenesasSH7046 lossy = new CProtocolRenesasSH7046(new FaultyLine(board, 5, 5, E_RESULT.FALSE), new CLogger());
+            lossy.OpenCommunicationAndSyncBaudrate(9600);
+            var ex = Assert.Throws<DUAGetResponseException>(() => lossy.LoadMicroKernel());
+            Assert.Equal("Failed to echo", ex.Message);
         }
 
         [Fact]

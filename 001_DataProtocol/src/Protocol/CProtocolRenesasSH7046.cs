@@ -236,7 +236,7 @@ namespace DataProtocol.Protocol
                 {
                     Array.Copy(data, i, dataTemp, 0, echoSize);
 
-                    if (communicationObj.Read(echo) == E_RESULT.OK && !echo.SequenceEqual(dataTemp))
+                    if (communicationObj.Read(echo) != E_RESULT.OK || !echo.SequenceEqual(dataTemp))
                     {
                         return E_RESULT.FALSE;
                     }
@@ -254,9 +254,9 @@ namespace DataProtocol.Protocol
             byte[] lastBytessReadChunk = new byte[lastBytesSize];
             Array.Copy(data, i, lastBytessWrittenChunk, 0, lastBytesSize);
 
-            if ((communicationObj.Write(lastBytessWrittenChunk, 0, lastBytesSize) == E_RESULT.OK)
-                && communicationObj.Read(lastBytessReadChunk) == E_RESULT.OK
-                && !lastBytessWrittenChunk.SequenceEqual(lastBytessReadChunk))
+            if ((communicationObj.Write(lastBytessWrittenChunk, 0, lastBytesSize) != E_RESULT.OK)
+                || communicationObj.Read(lastBytessReadChunk) != E_RESULT.OK
+                || !lastBytessWrittenChunk.SequenceEqual(lastBytessReadChunk))
             {
                 return E_RESULT.FALSE;
             }
