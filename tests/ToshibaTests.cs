@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Boards;
 using DataProtocol;
+using DataProtocol.Communication;
 using DataProtocol.Exceptions;
 using DataProtocol.Parser;
 using DataProtocol.Protocol;
@@ -112,6 +113,14 @@ namespace UpdaterTests
         {
             IProtocolToshiba slow = new CProtocolToshiba(new ToshibaBoard(FlashStart, 0x400, 9600), new CLogger());
             Assert.Throws<DUACmdCommunicationException>(() => slow.OpenCommunicationAndSetBaudrate());
+        }
+
+        [Fact]
+        public void DataBlockWhoseAckIsLostFails()
+        {
+            IProtocolToshiba lossy = new CProtocolToshiba(new FaultyLine(board, 3, 3, E_RESULT.FALSE), new CLogger());
+            lossy.OpenCommunicationAndSetBaudrate();
+            Assert.Throws<DUAGetResponseException>(() => lossy.TransferRamProgram());
         }
 
         [Fact]

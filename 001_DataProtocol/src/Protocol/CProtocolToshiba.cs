@@ -84,7 +84,7 @@ namespace DataProtocol.Protocol
 
         /// <summary>
         /// Appends a checksum byte. The device must reply with the command byte, and any other
-        /// reply is reported as a checksum error.
+        /// reply is reported as a checksum error; no reply is a response error.
         /// </summary>
         protected void SendDataCommand(byte[] data, byte command)
         {
@@ -99,7 +99,11 @@ namespace DataProtocol.Protocol
             {
                 result = communicationObj.Read(response);
 
-                if ((result == E_RESULT.OK) && (response[0] != command))
+                if (result != E_RESULT.OK)
+                {
+                    throw new DUAGetResponseException("Failed to read");
+                }
+                if (response[0] != command)
                 {
                     throw new DUAChecksumException("Data sent has wrong checksum");
                 }
