@@ -83,6 +83,25 @@ namespace UpdaterTests
         }
 
         [Fact]
+        public void DeliveryGoesOnAfterTheCallbackThrows()
+        {
+            int calls = 0;
+            var logger = new CLogger(msg =>
+            {
+                if (Interlocked.Increment(ref calls) == 1)
+                {
+                    throw new InvalidOperationException();
+                }
+                lock (received) received.Add(msg);
+            }, false);
+            logger.Log(this, "lost");
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref calls) > 0, 5000));
+            logger.Log(this, "delivered");
+            Assert.True(SpinWait.SpinUntil(() => { lock (received) return received.Count > 0; }, 5000));
+            Assert.Equal("\ndelivered", Received(logger));
+        }
+
+        [Fact]
         public void CloseEndsDelivery()
         {
             CLogger logger = NewLogger();

@@ -23,9 +23,9 @@ namespace DataProtocol
 
 
         /// <summary>
-        /// Runs forever on the delivery thread and stops only when close aborts it. Every 20 ms it
-        /// drains the whole queue into one string, so the callback gets one call per batch, not one
-        /// per Log call.
+        /// Runs forever on the delivery thread and stops when close aborts it or the process ends.
+        /// Every 20 ms it drains the whole queue into one string, so the callback gets one call per
+        /// batch, not one per Log call. A batch whose callback throws is dropped.
         /// </summary>
         private void cbLogMsgToCallback()
         {
@@ -39,7 +39,13 @@ namespace DataProtocol
                         wholeMessage += message;
                 }
                 if (wholeMessage != string.Empty)
-                    fnCB(wholeMessage);
+                {
+                    try
+                    {
+                        fnCB(wholeMessage);
+                    }
+                    catch (Exception) { }
+                }
                 Thread.Sleep(CALLBACKINTERVAL);
             }
         }
@@ -59,8 +65,8 @@ namespace DataProtocol
 
         private void init()
         {
-            // Any exception from the callback ends delivery silently. The abort raised by close
-            // also lands here.
+            // The abort raised by close lands here. The thread runs in the background, so a
+            // logger that is never closed does not keep the process alive.
             threadToCallBack = new Thread(() =>
             {
                 try
@@ -69,6 +75,7 @@ namespace DataProtocol
                 }
                 catch { }
             });
+            threadToCallBack.IsBackground = true;
             threadToCallBack.Start();
         }
 
