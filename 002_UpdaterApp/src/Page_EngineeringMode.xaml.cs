@@ -30,7 +30,7 @@ namespace UpdaterApp
 
         private void ENG_SelectUpdateFileButton_Click(object sender, RoutedEventArgs e)
         {
-            ENG_UpdateFileBox.Text = GetFileForOpen();    
+            ENG_UpdateFileBox.Text = GetFileForOpen(ENG_UpdateFileBox.Text);    
         }
 
         private void ENG_SelectEepromFileButton_Click(object sender, RoutedEventArgs e)
@@ -40,9 +40,9 @@ namespace UpdaterApp
            // mode writes device contents to a new file, so it gets a save dialog. The other modes
            // need an existing file.
            if (CB_EepromMode.SelectedIndex + 1 == (int)Operation.UD_Read)
-                ENG_EepromFileBox.Text = GetFileForSave();
+                ENG_EepromFileBox.Text = GetFileForSave(ENG_EepromFileBox.Text);
             else
-                ENG_EepromFileBox.Text = GetFileForOpen();
+                ENG_EepromFileBox.Text = GetFileForOpen(ENG_EepromFileBox.Text);
         }
 
         private void ENG_SelectFlashFileButton_Click(object sender, RoutedEventArgs e)
@@ -50,17 +50,17 @@ namespace UpdaterApp
             // Uses the same index-to-Operation offset and item-order rule as the EEPROM mode
             // combo.
             if (CB_FlashMode.SelectedIndex + 1 == (int)Operation.UD_Read)
-                ENG_FlashFileBox.Text = GetFileForSave();
+                ENG_FlashFileBox.Text = GetFileForSave(ENG_FlashFileBox.Text);
             else
-                ENG_FlashFileBox.Text = GetFileForOpen();
+                ENG_FlashFileBox.Text = GetFileForOpen(ENG_FlashFileBox.Text);
         }
         private void ENG_SelectVerifyFileButton_Click(object sender, RoutedEventArgs e)
         {
-            ENG_VerifyFile.Text = GetFileForOpen();
+            ENG_VerifyFile.Text = GetFileForOpen(ENG_VerifyFile.Text);
         }
         private void ENG_SelectVerifyFlashFileButton_Click(object sender, RoutedEventArgs e)
         {
-            ENG_VerifyFlashFile.Text = GetFileForOpen();
+            ENG_VerifyFlashFile.Text = GetFileForOpen(ENG_VerifyFlashFile.Text);
         }
         /// <summary>
         /// Any edit clears the error, whether or not the new path exists.
@@ -95,32 +95,31 @@ namespace UpdaterApp
             ErrorMessage.Text ="";
             ((TextBox)Sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
-        private string GetFileForOpen()
+        private string GetFileForOpen(string current)
         {
             OpenFileDialog dialog = new OpenFileDialog();
-            return GetFile(dialog);
+            return GetFile(dialog, current);
         }
-        private string GetFileForSave()
+        private string GetFileForSave(string current)
         {
             var dialog = new SaveFileDialog();
             // Read-back output is saved only as a .xlsx workbook. Open dialogs have no filter and
             // accept any file.
             dialog.Filter = "Excel Workbook (*.xlsx)|*.xlsx";
-            return GetFile(dialog);
+            return GetFile(dialog, current);
         }
-        private string GetFile(FileDialog dialog)
+        private string GetFile(FileDialog dialog, string current)
         {
             // Puts the process's current directory back after the dialog closes, so relative paths
             // used elsewhere keep their base.
             dialog.RestoreDirectory = true;
-            // ShowDialog returns bool?. Cancel gives false and yields "", which overwrites a path
-            // the box already held.
+            // ShowDialog returns bool?. Cancel gives false and keeps the path the box already held.
             if (dialog.ShowDialog() == true)
             {
                 return dialog.FileName;
             }
             else
-                return "";
+                return current;
         }
         private void Translate()
         {

@@ -53,14 +53,17 @@ namespace UpdaterApp
             // The installer info is opened on a task, away from the UI thread, and ErrorDialog
             // shows a system error dialog if it cannot be opened.
             var t3 = new System.Threading.Tasks.Task(() =>
-                new Process
+            {
+                using (var process = new Process
                 {
                     StartInfo =
                     {
                         FileName = GlobalObjects.dbReader.GetAdditionalInstallerInfo(proc.ProcedureIndex),
                         ErrorDialog = true
                     }
-                }.Start());
+                })
+                    process.Start();
+            });
             t3.Start();
         }
 
@@ -76,6 +79,7 @@ namespace UpdaterApp
             // box's width, capped at MaxWidth, plus a 15 gap to keep the two from overlapping.
             m.Right = (UserInput.Width > UserInput.MaxWidth ? UserInput.MaxWidth : UserInput.Width) + 15;
             GUI_FilterLabel.Margin = m;
+            UserInput.Loaded -= UserInput_Ready;
             UserInput.Loaded += UserInput_Ready;
             return;
         }
