@@ -2,6 +2,7 @@ using DataProtocol.Protocol;
 using DataProtocol.Resource;
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -18,7 +19,7 @@ namespace DataProtocol
         public bool EnableLogConsole { get; set; }
         private StreamWriter logFile;
         private int CALLBACKINTERVAL = 20;
-        public virtual global::System.Globalization.CultureInfo Culture { get; set; }
+        public virtual CultureInfo Culture { get; set; }
         private ConcurrentQueue<String> queue = new ConcurrentQueue<String>();
 
 
@@ -162,7 +163,7 @@ namespace DataProtocol
 
             // With a callback set, only messages whose level value is zero go to it. Any higher
             // level goes to the console instead, or nowhere if the console is disabled.
-            if (fnCB == null || _debugLevel > 0)
+            if (fnCB == null || _debugLevel > E_DEBUG_LEVEL.INFO)
             {
                 if (EnableLogConsole)
                 {

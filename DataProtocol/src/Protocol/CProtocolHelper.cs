@@ -21,14 +21,14 @@ namespace DataProtocol.Protocol
         {
             // The sum is kept in a uint so it cannot wrap while adding, and only its low byte
             // reaches the result.
-            uint hi = 0;
+            uint sum = 0;
             //ADD EACH BYTE TO THE TOTAL OF THE SUM
-            foreach (byte aa in data) hi += aa;
+            foreach (byte dataByte in data) sum += dataByte;
             // This is the two's complement of the byte sum, so the data plus the checksum add to 0
             // modulo 256. For example {0x01, 0x02} sums to 3 and gives 0xFD. Empty data gives 0.
-            hi = (uint)(~hi + 0x01)& 0xffff;
+            sum = (~sum + 0x01)& 0xffff;
 
-            return ((byte)hi);
+            return ((byte)sum);
         }
 
         /// <summary>

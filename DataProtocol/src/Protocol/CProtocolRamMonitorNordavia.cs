@@ -129,8 +129,7 @@ namespace DataProtocol.Protocol
         public E_RESULT ReadInfo(ref ushort readInfoData)
         {
             CommunicationObj.SuppressLogMessage = true;
-            E_RESULT res = E_RESULT.OK;
-            res = ReadSoftwareID_Send();
+            E_RESULT res = ReadSoftwareID_Send();
             if (res == E_RESULT.OK)
             {
                 byte[] data;
@@ -152,8 +151,7 @@ namespace DataProtocol.Protocol
         public E_RESULT ReadInfoExt(ref UInt32 readInfoData)
         {
             CommunicationObj.SuppressLogMessage = true;
-            E_RESULT res = E_RESULT.OK;
-            res = ReadSoftwareExtID_Send();
+            E_RESULT res = ReadSoftwareExtID_Send();
             if (res == E_RESULT.OK)
             {
                 byte[] data;
@@ -509,8 +507,7 @@ namespace DataProtocol.Protocol
         {
             CommunicationObj.SuppressLogMessage = true;
 
-            E_RESULT res = E_RESULT.OK;
-            res = SendCommand((byte)commands.softwareVersion, new byte[] { });
+            E_RESULT res = SendCommand((byte)commands.softwareVersion, new byte[] { });
             if (res == E_RESULT.OK)
                 res = ReadCommandData((byte)commands.softwareVersion, out Data, 10);
             else
@@ -625,7 +622,7 @@ namespace DataProtocol.Protocol
 
         private E_RESULT WriteACommand(byte[] activationByte, int retryTimeout = 1)
         {
-            Logger.Log(this, "UPE_CheckerMode", DataProtocol.Protocol.E_DEBUG_LEVEL.INFO);
+            Logger.Log(this, "UPE_CheckerMode", E_DEBUG_LEVEL.INFO);
             // The ack is read only if the send returned OK.
             E_RESULT ret = WriteACommand_Send(activationByte);
 
@@ -661,7 +658,7 @@ namespace DataProtocol.Protocol
             // to 0xFF modulo 256. For example {0x03, 0x56} sums to 0x59 and gives 0xA6. This is
             // one less than CProtocolHelper.CalculateChecksum, which makes the total 0 instead.
             uint Checksum = 0;
-            foreach (byte aa in data) Checksum += aa;
+            foreach (byte dataByte in data) Checksum += dataByte;
             Checksum = 0xFF - (Checksum % 0x100);
             return ((byte)Checksum);
         }
@@ -787,10 +784,9 @@ namespace DataProtocol.Protocol
         /// <returns>the result of the erasure command</returns>
         public E_RESULT ProtocolFlashErase_Result(int retryTimeout = 1)
         {
-            E_RESULT ret = E_RESULT.OK;
             byte[] data;
 
-            ret = ReadCommandData((byte)commands.flashContr, out data, 1, retryTimeout);
+            E_RESULT ret = ReadCommandData((byte)commands.flashContr, out data, 1, retryTimeout);
 
             if (ret == E_RESULT.OK)
             {
@@ -873,7 +869,6 @@ namespace DataProtocol.Protocol
 
         public E_RESULT ProtocolFlashCRCRead_Result(out byte[] CRC, int retryTimeout = 1)
         {
-            CRC = new byte[] { };
             // This expects 4 data bytes, kept in the order received.
             return ReadCommandData((byte)commands.flashContr, out CRC, 4, retryTimeout);
         }

@@ -190,7 +190,7 @@ namespace DataProtocol.Protocol
                 }
 
                 // After the body has echoed, the kernel confirms with a single 0xAA.
-                if(communicationObj.Read(resultByte) != E_RESULT.OK || resultByte[0] != 0xAA)
+                if(communicationObj.Read(resultByte) != E_RESULT.OK || resultByte[0] != (byte)E_BootCommands.ACK)
                 {
                     throw new DUAGetResponseException("Failed to echo the programming data");
                 }
@@ -227,10 +227,10 @@ namespace DataProtocol.Protocol
             byte[] echo = new byte[echoSize];
             byte[] dataTemp = new byte[echoSize];
 
-            int x = data.Length;
+            int dataLength = data.Length;
             int i = 0;
 
-            while (i < x && x - i > echoSize)
+            while (i < dataLength && dataLength - i > echoSize)
             {
                 if (communicationObj.Write(data, i, echoSize) == E_RESULT.OK)
                 {
@@ -249,7 +249,7 @@ namespace DataProtocol.Protocol
                 }
             }
 
-            int lastBytesSize = (x - i);
+            int lastBytesSize = (dataLength - i);
             byte[] lastBytessWrittenChunk = new byte[lastBytesSize];
             byte[] lastBytessReadChunk = new byte[lastBytesSize];
             Array.Copy(data, i, lastBytessWrittenChunk, 0, lastBytesSize);
@@ -284,7 +284,7 @@ namespace DataProtocol.Protocol
 
                 if (result == E_RESULT.OK)
                 {
-                    if (communicationObj.Read(response) != E_RESULT.OK || response[0] != 0x06)
+                    if (communicationObj.Read(response) != E_RESULT.OK || response[0] != (byte)E_MainCommands.ACK)
                     {
                         throw new DUAGetResponseException("Failed to get ack from TransferProgramWithoutEcho");
                     }
@@ -324,7 +324,7 @@ namespace DataProtocol.Protocol
                 {
                     case E_ResponseType.ACK:
 
-                        if (response[0] == 0x06)
+                        if (response[0] == (byte)E_MainCommands.ACK)
                         {
                             resultData = response;
                             return true;
@@ -350,7 +350,7 @@ namespace DataProtocol.Protocol
                             // get the data size
                             if (communicationObj.Read(dataSize) == E_RESULT.OK)
                             {
-                                byte[] data = new byte[(int)dataSize[0]];
+                                byte[] data = new byte[dataSize[0]];
                                 byte[] crc = new byte[1];
 
                                 // data read
@@ -426,9 +426,9 @@ namespace DataProtocol.Protocol
             byte[] response = new byte[1];
             // 0x55 must be answered with 0xAA before the micro kernel is transferred with echo.
             // The write result is not checked; only the reply decides.
-            communicationObj.Write(new byte[] { 0x55 }, 0, 1);
+            communicationObj.Write(new byte[] { (byte)E_BootCommands.WRITE }, 0, 1);
 
-            if (!(communicationObj.Read(response) == E_RESULT.OK && response[0] == 0xAA))
+            if (!(communicationObj.Read(response) == E_RESULT.OK && response[0] == (byte)E_BootCommands.ACK))
             {
                 throw new DUAException("Prepare Writing Micro Kernel Failed");
             }
@@ -439,8 +439,7 @@ namespace DataProtocol.Protocol
         public void SelectDevice(byte[] deviceCode)
         {
             byte[] result;
-            // 0x10 is the DEVICE_SELECTION command byte.
-            byte[] command = CProtocolHelper.BuildCommand((byte)0x10, deviceCode);
+            byte[] command = CProtocolHelper.BuildCommand((byte)E_MainCommands.DEVICE_SELECTION, deviceCode);
 
             if (communicationObj.Write(command, 0, command.Length) == E_RESULT.OK)
             {
@@ -456,10 +455,9 @@ namespace DataProtocol.Protocol
 
         public void SelectClockMode(E_ClockMode mode)
         {
-            byte[] commandHeader = new byte[4];
-            byte[] result = new byte[0];
+            byte[] result;
 
-            commandHeader = CProtocolHelper.BuildCommand(0x11, new byte[] { (byte)mode });
+            byte[] commandHeader = CProtocolHelper.BuildCommand((byte)E_MainCommands.CLOCK_SELECTION, new byte[] { (byte)mode });
 
             if (communicationObj.Write(commandHeader, 0, commandHeader.Length) == E_RESULT.OK)
             {
@@ -474,7 +472,7 @@ namespace DataProtocol.Protocol
         public bool ChangeBaudRate(int baudrate)
         {
             byte[] command = new byte[0];
-            byte[] result = new byte[1];
+            byte[] result;
 
             // Only 115200, 57600, 38400 and 19200 have parameter sets, and any other rate leaves
             // command empty. The last five parameter bytes are the same for all four rates; only
@@ -482,16 +480,16 @@ namespace DataProtocol.Protocol
             switch (baudrate)
             {
                 case 115200:
-                    command = CProtocolHelper.BuildCommand(0x3F, new byte[] { 0x04, 0x80, 0x04, 0xE2, 0x02, 0x04, 0x02 });
+                    command = CProtocolHelper.BuildCommand((byte)E_MainCommands.CHANGE_BAUDRATE, new byte[] { 0x04, 0x80, 0x04, 0xE2, 0x02, 0x04, 0x02 });
                     break;
                 case 57600:
-                    command = CProtocolHelper.BuildCommand(0x3F, new byte[] { 0x02, 0x40, 0x04, 0xE2, 0x02, 0x04, 0x02 });
+                    command = CProtocolHelper.BuildCommand((byte)E_MainCommands.CHANGE_BAUDRATE, new byte[] { 0x02, 0x40, 0x04, 0xE2, 0x02, 0x04, 0x02 });
                     break;
                 case 38400:
-                    command = CProtocolHelper.BuildCommand(0x3F, new byte[] { 0x01, 0x80, 0x04, 0xE2, 0x02, 0x04, 0x02 });
+                    command = CProtocolHelper.BuildCommand((byte)E_MainCommands.CHANGE_BAUDRATE, new byte[] { 0x01, 0x80, 0x04, 0xE2, 0x02, 0x04, 0x02 });
                     break;
                 case 19200:
-                    command = CProtocolHelper.BuildCommand(0x3F, new byte[] { 0x00, 0xC0, 0x04, 0xE2, 0x02, 0x04, 0x02 });
+                    command = CProtocolHelper.BuildCommand((byte)E_MainCommands.CHANGE_BAUDRATE, new byte[] { 0x00, 0xC0, 0x04, 0xE2, 0x02, 0x04, 0x02 });
                     break;
             }
 
@@ -505,8 +503,8 @@ namespace DataProtocol.Protocol
                 communicationObj.BaudRate = baudrate;
 
                 byte[] response = new byte[1];
-                if (communicationObj.Write(new byte[] { 0x06 }, 0, 1) == E_RESULT.OK
-                    && communicationObj.Read(response) == E_RESULT.OK && response[0] == 0x06)
+                if (communicationObj.Write(new byte[] { (byte)E_MainCommands.ACK }, 0, 1) == E_RESULT.OK
+                    && communicationObj.Read(response) == E_RESULT.OK && response[0] == (byte)E_MainCommands.ACK)
                 {
                     return true;
                 }
@@ -524,10 +522,10 @@ namespace DataProtocol.Protocol
         {
             logger.Log(this, "UPSH_MainKernel", E_DEBUG_LEVEL.INFO);
 
-            byte[] result = new byte[1];
+            byte[] result;
             // Program/erase selection must be acknowledged before the main kernel is sent without
             // echo.
-            if (communicationObj.Write(new byte[] { (int)E_MainCommands.PROGRAMMING_OR_ERASE }, 0, 1) == E_RESULT.OK)
+            if (communicationObj.Write(new byte[] { (byte)E_MainCommands.PROGRAMMING_OR_ERASE }, 0, 1) == E_RESULT.OK)
             {
                 CheckResponse(E_MainCommands.PROGRAMMING_OR_ERASE, out result);
             }
@@ -541,9 +539,9 @@ namespace DataProtocol.Protocol
 
         private bool VerifyBootStatus()
         {
-            byte[] result = new byte[0];
+            byte[] result;
 
-            if (communicationObj.Write(new byte[] { (int)E_MainCommands.STATUS_INQUIRY }, 0, 1) == E_RESULT.OK)
+            if (communicationObj.Write(new byte[] { (byte)E_MainCommands.STATUS_INQUIRY }, 0, 1) == E_RESULT.OK)
             {
                 if (CheckResponse(E_MainCommands.STATUS_INQUIRY, out result))
                 {
@@ -576,9 +574,9 @@ namespace DataProtocol.Protocol
 
         private void CheckBlank()
         {
-            byte[] result = new byte[0];
+            byte[] result;
 
-            if (communicationObj.Write(new byte[] { (int)E_MainCommands.CHECK_BLANK }, 0, 1) == E_RESULT.OK)
+            if (communicationObj.Write(new byte[] { (byte)E_MainCommands.CHECK_BLANK }, 0, 1) == E_RESULT.OK)
             {
                 CheckResponse(E_MainCommands.CHECK_BLANK, out result);
 
@@ -612,9 +610,9 @@ namespace DataProtocol.Protocol
 
         public byte[] GetDeviceCheckSum()
         {
-            byte[] result = new byte[0];
+            byte[] result;
 
-            if (communicationObj.Write(new byte[] { (int)E_MainCommands.GET_CHECKSUM }, 0, 1) == E_RESULT.OK)
+            if (communicationObj.Write(new byte[] { (byte)E_MainCommands.GET_CHECKSUM }, 0, 1) == E_RESULT.OK)
             {
                 // On success this returns the data bytes of the checksum reply, without the length
                 // and checksum bytes.
@@ -635,10 +633,8 @@ namespace DataProtocol.Protocol
 
         public void EnterProgrammingMode()
         {
-            E_MainCommands command = E_MainCommands.PROGRAMMING_SELECTION;
-
-            byte[] programmingSelectionByte = new byte[1] { (byte)command };
-            byte[] result = new byte[0];
+            byte[] programmingSelectionByte = new byte[1] { (byte)E_MainCommands.PROGRAMMING_SELECTION };
+            byte[] result;
 
             if (communicationObj.Write(programmingSelectionByte, 0, programmingSelectionByte.Length) == E_RESULT.OK)
             {
@@ -667,7 +663,7 @@ namespace DataProtocol.Protocol
 
             if (communicationObj.Write(writeCommandHeader, 0, writeCommandHeader.Length) == E_RESULT.OK)
             {
-                byte[] result = new byte[0];
+                byte[] result;
                 CheckResponse(writeCommand, out result);
                 
                 return;
@@ -686,7 +682,7 @@ namespace DataProtocol.Protocol
 
             if (communicationObj.Write(toSend, 0, toSend.Length) == E_RESULT.OK)
             {
-                byte[] result = new byte[0];
+                byte[] result;
                 CheckResponse(writeCommand, out result);
                 return;
             }

@@ -120,12 +120,11 @@ namespace DataProtocol.Protocol
         /// </summary>
         protected byte[] ReadChecksumData()
         {
-            byte[] buffer = new byte[3];
             byte[] chs = new byte[2];
 
             try
             {
-                buffer = CProtocolHelper.ReadNumberOfBytes(communicationObj, 3, 15);
+                byte[] buffer = CProtocolHelper.ReadNumberOfBytes(communicationObj, 3, 15);
 
                 byte checksum = buffer[2];
                 Array.Copy(buffer, chs, 2);
@@ -187,7 +186,7 @@ namespace DataProtocol.Protocol
             try
             {
                 // A command-error reply to 0x86 is swallowed. Other exceptions still propagate.
-                SendOperationCommand(0x86);                
+                SendOperationCommand((byte)E_ROM_COMMANDS.SET_BAUDRATE);                
             }
             catch(DUACommandException)
             { 
