@@ -52,7 +52,7 @@ namespace UpdaterApp
 
             // The installer info is opened on a task, away from the UI thread, and ErrorDialog
             // shows a system error dialog if it cannot be opened.
-            var t3 = new System.Threading.Tasks.Task(() =>
+            var task = new System.Threading.Tasks.Task(() =>
             {
                 using (var process = new Process
                 {
@@ -64,7 +64,7 @@ namespace UpdaterApp
                 })
                     process.Start();
             });
-            t3.Start();
+            task.Start();
         }
 
         protected override void OnRender(DrawingContext drawingContext)

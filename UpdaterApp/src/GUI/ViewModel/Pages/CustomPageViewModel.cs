@@ -126,7 +126,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
         private EProtocolType swProtocol;
         private EProtocolType eepromProtocol;
         private EProtocolType flashProtocol;
-        private string sW_Protocol = "";
+        private string swProtocolName = "";
         private bool updateSWTextEnabled;
         private bool btnSwUpdateFileEnabled, eepromModeEnabled, flashModeEnabled;
 
@@ -198,7 +198,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
 
             // Power off/on is offered only for the first EEPROM mode together with the PGG EEPROM
             // protocol. ContainsKey guards the blank entry and any index without an EEP_ mapping.
-            if (this.SelectedIndexEepromMode + 1 == 1 && UpdaterFacade.GlobalObjects.protocolMapping.ContainsKey(string.Format("EEP_{0}", SelectedIndexEEPProtocol))
+            if (this.SelectedIndexEepromMode + 1 == (int)EepromMode.Write && UpdaterFacade.GlobalObjects.protocolMapping.ContainsKey(string.Format("EEP_{0}", SelectedIndexEEPProtocol))
             && EProtocolType.PGG12B068_EEPROM == UpdaterFacade.GlobalObjects.protocolMapping[string.Format("EEP_{0}", SelectedIndexEEPProtocol)])
                 PowerOffOnVisibility = Visibility.Visible;
         }
@@ -326,7 +326,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
                 // Both branches clear the update file, so every CPU change requires the file to be
                 // picked again.
                 if (value == null || value == "") {
-                    this.sW_Protocol = "";
+                    this.swProtocolName = "";
                     BtnSwUpdateFileEnabled = false;
                     UpdateSWTextEnabled = false;
                     EepromModeEnabled = true;
@@ -388,7 +388,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
 
                 // Cached for the procedure description. An empty or whitespace protocol disables
                 // the Configurator option.
-                this.sW_Protocol = protocol;
+                this.swProtocolName = protocol;
 
                 if(string.IsNullOrWhiteSpace(protocol))
                 {
@@ -646,7 +646,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
                 // These steps read SelectedIndexEepromMode, not the value just assigned, so they
                 // reflect the new mode only if the index was changed first.
                 this.setEEPROMFileMapLanguage();
-                if (this.SelectedIndexEepromMode + 1 == 1) EepromInitEnabled = true;
+                if (this.SelectedIndexEepromMode + 1 == (int)EepromMode.Write) EepromInitEnabled = true;
                 else EepromInitEnabled = false;
                 this.setPowerOffOnVisibility();
                 // Changing mode clears every error message, including the export prompt's.
@@ -657,7 +657,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
         }
         private void setEEPROMFileMapLanguage() {
                 // The third mode gets the download labels.
-                if (this.SelectedIndexEepromMode + 1 == 3) {
+                if (this.SelectedIndexEepromMode + 1 == (int)EepromMode.Download) {
                     EepromFileLabelText = UpdaterFacade.Resource.Strings.ENG_EepromFileTextDownload;
                     EepromVerifyLabelText = UpdaterFacade.Resource.Strings.ENG_EepromVerifyMapDownload;
                 } else {
@@ -671,7 +671,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
             set {
                 selectedValueFlashMode = value;
                 this.setFlashFileMapLanguage();
-                if (this.SelectedIndexFlashMode + 1 == 1) FlashInitEnabled = true;
+                if (this.SelectedIndexFlashMode + 1 == (int)FlashMode.Write) FlashInitEnabled = true;
                 else FlashInitEnabled = false;
                 HideErrorMessages();
                 SetNextButtonStatus();
@@ -679,7 +679,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
             }
         }
         private void setFlashFileMapLanguage() {
-                if (this.SelectedIndexFlashMode + 1 == 3) {
+                if (this.SelectedIndexFlashMode + 1 == (int)FlashMode.Download) {
                     FlashFileLabelText = UpdaterFacade.Resource.Strings.ENG_FLASHFileTextDownload;
                     FlashVerifyLabelText = UpdaterFacade.Resource.Strings.ENG_FLASHVerifyMapDownload;
                 } else {
@@ -872,19 +872,19 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
             try {
                 // Modes arrive 1-based, so mode 1 selects entry 0. A value of 0, or one above the
                 // list size, lands in the catch.
-                SelectedValueEepromMode = EepromActionList[(int)argsParser.eepromMode - 1];
+                SelectedValueEepromMode = EepromActionList[argsParser.eepromMode - 1];
             } catch (ArgumentOutOfRangeException) {
                 errorCodes.Add("-eeprom_mode");
             }
 
             try {
-                SelectedValueFlashMode = FlashActionList[(int)argsParser.flashMode - 1];
+                SelectedValueFlashMode = FlashActionList[argsParser.flashMode - 1];
             } catch (ArgumentOutOfRangeException) {
                 errorCodes.Add("-flash_mode");
             }
 
             try {
-                SelectedValueFlashBank = FlashBankList[(int)argsParser.flashBank - 1];
+                SelectedValueFlashBank = FlashBankList[argsParser.flashBank - 1];
             } catch (ArgumentOutOfRangeException) {
                 errorCodes.Add("-flash_bank");
             }
@@ -1110,10 +1110,10 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
                     swProtocol = UpdaterFacade.GlobalObjects.protocolMapping[String.Format("SW_{0}", swProtocolID)];
                }
 
-                // sW_Protocol is the name cached by SetPGGEnabledStatus, not swProtocol. It stays
+                // swProtocolName is the name cached by SetPGGEnabledStatus, not swProtocol. It stays
                 // empty for a CPU that has no SW protocol.
-                description_list.Add(sW_Protocol);
-                updateType += 1;
+                description_list.Add(swProtocolName);
+                updateType += (int)E_UpdateType.SW;
             }
 
             //Fill the "eeprom" part of the GUI
@@ -1123,7 +1123,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
                 // still sets eepromProtocol and the description, but does not add 2.
                 eepromProtocol = UpdaterFacade.GlobalObjects.protocolMapping[string.Format("EEP_{0}", SelectedIndexEEPProtocol)];
                 if (!string.IsNullOrWhiteSpace(EepromFileBoxText)) {
-                    updateType += 2;
+                    updateType += (int)E_UpdateType.EEPROM;
                 }
 
                 description_list.Add(SelectedValueEEPProtocol);
@@ -1170,7 +1170,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
                     throw new EEPProtocolIncorrectException(UpdaterFacade.Resource.Strings.ENG_EepromFlashIncorrectProtocol);
                 }
 
-                updateType += 4;
+                updateType += (int)E_UpdateType.Flash;
 
                 flashProtocol = EProtocolType.Flash;
 
@@ -1448,7 +1448,6 @@ namespace UpdaterApp.GUI.ViewModel.Pages {
             string verifyFileStr = "";
             string flashFileStr = "";
             string verifyFlashFileStr = "";
-            string eepOptStr = "";
             string eepInitStr = "";
             string powerOffOnStr = "";
 
