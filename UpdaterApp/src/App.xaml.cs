@@ -47,7 +47,7 @@ namespace UpdaterApp
         }
 
         /// <summary>
-        /// The logger's delivery thread keeps the process alive until the logger is closed.
+        /// Closes the logger, which stops its delivery thread.
         /// </summary>
         protected override void OnExit(ExitEventArgs e)
         {
